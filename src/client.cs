@@ -20,7 +20,7 @@ namespace JalvaRo
     /// Public entry point. Every public call is a no-op unless construction succeeded (Initialized)
     /// and, for tracking calls, both local Config.Enabled and the remote client flag allow it.
     /// </summary>
-    internal class Client : IJalvaRoClient, IDisposable
+    public class Client : IJalvaRoClient, IDisposable
     {
         /// <summary>
         /// Internal facade handed to the request, flush, config and engagement components so they
@@ -228,6 +228,7 @@ namespace JalvaRo
                         try
                         {
                             Logger.Info("Sending engagement for rendering");
+                            this.EngagementMonitor.EngagementRecieved();
                             this.Client.Engagement?.Invoke(this.EngagementMonitor, html, scriptCommands, "HostObject", engagementObject);
                         }
                         catch (Exception e)

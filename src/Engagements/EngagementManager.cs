@@ -12,6 +12,7 @@ using JalvaRo.ServerLog;
 using static JalvaRo.ServerLog.InternalLogger;
 using Newtonsoft.Json;
 using JalvaRo.Model;
+using JalvaRo.Utilities;
 
 namespace JalvaRo.Engagements
 {

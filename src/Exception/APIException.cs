@@ -1,6 +1,6 @@
 using System;
 
-namespace JalvaRo.Exception
+namespace JalvaRo.Exceptions
 {
     public class APIException : System.Exception
     {

@@ -51,9 +51,9 @@ namespace JalvaRo.Model {
         /// The list is stored by reference, so changes the caller makes to it later show up in this
         /// batch.
         /// </summary>
-        internal Batch(string writeKey, List<BaseAction> batch) : this() {
+        internal Batch(string writeKey, List<BaseAction> actions) : this() {
             this.WriteKey = writeKey;
-            this.batch = batch;
+            this.batch = actions;
         }
     }
 }
