@@ -119,6 +119,10 @@ namespace JalvaRo.Flush
             _timer.Dispose();
             lock (_flushLock)
             {
+                if (_disposed)
+                {
+                    return;
+                }
                 _disposed = true;
                 _store.Dispose();
                 _requestHandler.Dispose();
