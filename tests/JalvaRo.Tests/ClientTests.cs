@@ -169,11 +169,11 @@ namespace JalvaRo.Tests
         [Fact]
         public void SessionsEndAfterTheTimeoutOrForANewUser()
         {
-            using var client = _server.NewClient(_server.Builder().SetSessionTimeout(TimeSpan.FromMilliseconds(300)));
+            using var client = _server.NewClient(_server.Builder().SetSessionTimeout(TimeSpan.FromSeconds(1)));
             client.Identify("user-1");
             client.Identify("user-1");
             client.Track("First");
-            Thread.Sleep(500);
+            Thread.Sleep(1500);
             client.Track("Second");
             client.Flush();
             var sessions = _server.Messages("sessionInitialized").Select(m => (string)m["sessionId"]).ToList();
