@@ -76,26 +76,29 @@ namespace JalvaRo.Tests
         {
             while (_listener.IsListening)
             {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); } catch { return; }
-                var request = new Request(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.Url.Query,
-                    new StreamReader(context.Request.InputStream).ReadToEnd());
-                lock (_requests) { _requests.Add(request); }
-                var (status, body) = request.Path switch
-                {
-                    "/rte/v1/desktop/config" => (200, RemoteConfig),
-                    "/rte/v1/desktop/track/bulk" => (TrackStatus, "{\"veltefenId\":\"veltefen-1\"}"),
-                    "/rte/v1/desktop/engagements/fetch" => Engagement == null ? (204, null) : (200, Engagement),
-                    _ => (200, "{}")
-                };
-                context.Response.StatusCode = status;
-                if (body != null)
-                {
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-                context.Response.Close();
+                try { Answer(_listener.GetContext()); } catch { }
             }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            var request = new Request(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.Url.Query,
+                new StreamReader(context.Request.InputStream).ReadToEnd());
+            lock (_requests) { _requests.Add(request); }
+            var (status, body) = request.Path switch
+            {
+                "/rte/v1/desktop/config" => (200, RemoteConfig),
+                "/rte/v1/desktop/track/bulk" => (TrackStatus, "{\"veltefenId\":\"veltefen-1\"}"),
+                "/rte/v1/desktop/engagements/fetch" => Engagement == null ? (204, null) : (200, Engagement),
+                _ => (200, "{}")
+            };
+            context.Response.StatusCode = status;
+            if (body != null)
+            {
+                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            context.Response.Close();
         }
 
         private static int FreePort()
