@@ -35,8 +35,9 @@ namespace StandInService
                 }
                 catch (Exception e)
                 {
+                    // Also reached when the caller went away before its answer; then no 500 can be sent either.
                     Console.WriteLine($"error: {e.Message}");
-                    Answer(context, 500, null);
+                    try { Answer(context, 500, null); } catch { }
                 }
             }
         }
