@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using JalvaRo.Model;
 using JalvaRo.Request;
@@ -61,19 +62,19 @@ namespace JalvaRo.Flush
         }
 
         /// <summary>
-        /// Sends the store's actions, oldest first, in batches of at most MAX_BATCH_SIZE, and
-        /// removes each batch that is done with; stops at the first batch that must stay queued.
-        /// Returns how many actions were removed.
+        /// Sends the actions that the store holds now, oldest first, in batches of at most
+        /// MAX_BATCH_SIZE, and removes each batch that is done with; stops at the first batch that
+        /// must stay queued. Returns how many actions were removed.
         /// </summary>
         internal static int SendAll(IActionsStore store, IBatchFactory batchFactory, IRequestHandler requestHandler)
         {
             var sent = 0;
-            List<BaseAction> pending;
-            while ((pending = store.Peek(store.Count)).Count > 0)
+            var pending = store.Peek(store.Count);
+            while (sent < pending.Count)
             {
                 var actions = new List<BaseAction>();
                 var size = 0;
-                foreach (var action in pending)
+                foreach (var action in pending.Skip(sent))
                 {
                     if (actions.Count > 0 && size + action.Size > MAX_BATCH_SIZE)
                     {
