@@ -719,7 +719,7 @@ namespace JalvaRo
                 var exception = new Exception(errorMsg, ex);
                 Logger.Error(errorMsg);
                 InternalLogger.LogError(InternalLogger.Flow.TRACKING, InternalLogger.ErrorType.GENERAL_ERROR, exception,
-                    new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.identify, null));
+                    new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.custom, null));
                 InternalClient.RaiseFailure(null, exception);
             }
         }

@@ -70,10 +70,6 @@ namespace JalvaRo.Model
 
     }
 
-    /// <summary>
-    /// Processors is serialized as "processorCount", but the constructor parameter is
-    /// "processorsCount", so Json.NET will not match it and leaves it 0 when reading.
-    /// </summary>
     [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public class OSInfo
     {
@@ -97,13 +93,13 @@ namespace JalvaRo.Model
             string platform = null,
             string version = null,
             string servicePack = null,
-            int processorsCount = 0,
+            int processorCount = 0,
             bool bit64 = false)
         {
             this.Platform = platform;
             this.Version = version;
             this.ServicePack = servicePack;
-            this.Processors = processorsCount;
+            this.Processors = processorCount;
             this.Bit64 = bit64;
         }
     }

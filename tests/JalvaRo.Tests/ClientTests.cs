@@ -251,9 +251,10 @@ namespace JalvaRo.Tests
             _server.TrackStatus = 400;
             client.Track("Saved");
             client.Flush();
-            Assert.True(TestServer.WaitFor(() => _server.Requests("/rte/v1/activity/error").Count > 0 && _server.Requests("/rte/v1/error/log").Count > 0));
+            Assert.True(TestServer.WaitFor(() => _server.Requests("/rte/v1/activity/error").Count >= 2 && _server.Requests("/rte/v1/error/log").Count > 0));
             var reports = _server.Requests("/rte/v1/activity/error").Select(r => JObject.Parse(r.Body));
             Assert.Contains(reports, r => (string)r["errorType"] == "INVALID_REQUIRED_PARAM" && (string)r["analyticsErrorData"]["parameter"] == "eventName");
+            Assert.DoesNotContain(reports, r => (string)r["analyticsErrorData"]?["actionType"] == "identify");
             Assert.Contains("NETWORK_ERROR", (string)JObject.Parse(_server.Requests("/rte/v1/error/log")[0].Body)["message"]);
         }
 

@@ -49,6 +49,7 @@ namespace JalvaRo.Tests
                 Assert.True(TestServer.WaitFor(() => _server.Messages("custom").Count == 1 && !File.Exists(file)));
             }
             Assert.Equal("Unsent Report", (string)_server.Messages("custom")[0]["payload"]["customEventName"]);
+            Assert.Equal(Environment.ProcessorCount, (int)_server.Messages("custom")[0]["osInfo"]["processorCount"]);
         }
 
         [Fact]
