@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Net;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -147,12 +148,12 @@ namespace JalvaRo.Engagements
 
             // ai, s, p, pl, pv and sdk are always present, even when empty. The rest are added
             // only when they have a value.
-            string query = "ai=" + _client.VeltefenID
-                       + "&s=" + _client.SessionId
-                       + "&p=" + _client.WriteKey
-                       + "&pl=" + _client.Config?.DesktopContext?.OSInfo?.Platform
-                       + "&pv=" + _client.Config?.DesktopContext?.OSInfo?.Version
-                       + "&sdk=" + _client.Config?.DesktopContext?.LibraryInfo?.Version
+            string query = "ai=" + WebUtility.UrlEncode(_client.VeltefenID)
+                       + "&s=" + WebUtility.UrlEncode(_client.SessionId)
+                       + "&p=" + WebUtility.UrlEncode(_client.WriteKey)
+                       + "&pl=" + WebUtility.UrlEncode(_client.Config?.DesktopContext?.OSInfo?.Platform)
+                       + "&pv=" + WebUtility.UrlEncode(_client.Config?.DesktopContext?.OSInfo?.Version)
+                       + "&sdk=" + WebUtility.UrlEncode(_client.Config?.DesktopContext?.LibraryInfo?.Version)
                        + AddQueryParam(key: "ain", value: _client.Config?.DesktopContext?.AppInfo?.Name)
                        + AddQueryParam(key: "aiv", value: _client.Config?.DesktopContext?.AppInfo?.Version)
                        + AddQueryParam(key: "ait", value: _client.Config?.DesktopContext?.AppInfo?.Type.ToString())
@@ -202,13 +203,13 @@ namespace JalvaRo.Engagements
         }
 
         /// <summary>
-        /// A null or empty string drops the parameter entirely.
+        /// A null or empty string drops the parameter entirely; any other value is URL-encoded.
         /// </summary>
         private string AddQueryParam(string key, string value)
         {
             if (!string.IsNullOrEmpty(value))
             {
-                return "&" + key + "=" + value;
+                return "&" + key + "=" + WebUtility.UrlEncode(value);
             }
             return string.Empty;
         }

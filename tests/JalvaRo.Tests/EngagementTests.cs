@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Web;
 using JalvaRo.Engagements;
 using Xunit;
 
@@ -21,17 +22,19 @@ namespace JalvaRo.Tests
         public void QuietFlushHandsTheEngagementToTheHandler()
         {
             using var client = NewClient();
-            client.SetContext("plan", "pro");
+            client.SetContext("plan", "R&D");
             client.Track("Due");
             client.Flush();
             Assert.Empty(_server.Requests(Fetch));
             client.Flush();
             Assert.True(TestServer.WaitFor(() => _received.Count == 1));
             var session = client.InternalClient.SessionId;
-            Assert.Contains("s=" + session, Assert.Single(_server.Requests(Fetch)).Query);
+            var query = HttpUtility.ParseQueryString(Assert.Single(_server.Requests(Fetch)).Query);
+            Assert.Equal(session, query["s"]);
+            Assert.Equal("{\"plan\":\"R&D\"}", query["gcx"]);
             var (_, html, commands) = _received[0];
             Assert.Contains("\"http://sdk.test/web.js\", \"test-key\"", html);
-            Assert.Equal("veltefen('set', 'globalContext', {\"plan\":\"pro\"});", commands[0]);
+            Assert.Equal("veltefen('set', 'globalContext', {\"plan\":\"R&D\"});", commands[0]);
             Assert.Equal($"veltefen('initWithExternalState', '{session}', 'veltefen-1');", commands[1]);
             Assert.StartsWith("veltefen('render', 'engagement', {", commands[2]);
         }
