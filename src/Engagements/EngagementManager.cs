@@ -33,6 +33,7 @@ namespace JalvaRo.Engagements
         internal readonly INetworkPerformer _networkPerformer;
         private Boolean _engagementShown;
         private Boolean _engagementRendered;
+        private int _engagementsReceived;
 
         internal EngagementManager(IClientInternal client, INetworkPerformerFactory networkFactory, IFlushHandler flushHandler = null)
         {
@@ -75,10 +76,11 @@ namespace JalvaRo.Engagements
         private void StartDisplayTimer()
         {
             // After SECONDS_TO_DISPLAY (5 s), an engagement that was never rendered stops blocking
-            // later fetches.
+            // later fetches, unless a newer engagement has arrived meanwhile.
+            var received = ++_engagementsReceived;
             Task.Delay(TimeSpan.FromSeconds(SECONDS_TO_DISPLAY)).ContinueWith((t) =>
             {
-                if (_engagementRendered == false)
+                if (_engagementRendered == false && received == _engagementsReceived)
                 {
                     _engagementShown = false;
                 }
