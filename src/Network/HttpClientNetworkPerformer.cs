@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 
 namespace JalvaRo.Network {
     /// <summary>
-    /// Sends requests through one shared HttpClient, so the client's default headers are state
-    /// shared by every call made on this instance.
+    /// Sends requests through one shared HttpClient; per-call headers never change its default
+    /// headers.
     /// </summary>
     class NetworkPerformer : INetworkPerformer, IDisposable {
         private readonly HttpClient _httpClient;
@@ -41,32 +41,15 @@ namespace JalvaRo.Network {
             try {
                 switch (type) {
                     case HTTPMethod.GET:
-                        // For GET, per-call headers go onto the client defaults, which are then
-                        // restored from this snapshot once the call returns.
-                        Dictionary<string, string> prev_headers = null;
+                        // Per-call headers go on this request alone, so the client's defaults
+                        // stay as they are for every other call.
+                        var request = new HttpRequestMessage(HttpMethod.Get, uri);
                         if (headers != null) {
-                            prev_headers = new Dictionary<string, string>();
-                            foreach (var header in this._httpClient.DefaultRequestHeaders) {
-                                // Multi-valued headers are snapshotted as one string joined with
-                                // ";", so a header with values "a" and "b" comes back as the
-                                // single value "a;b".
-                                prev_headers.Add(header.Key, string.Join(";", header.Value));
-                            }
-
                             foreach (var keyVal in headers) {
-                                this._httpClient.DefaultRequestHeaders.Add(keyVal.Key, keyVal.Value);
+                                request.Headers.Add(keyVal.Key, keyVal.Value);
                             }
                         }
-                        var response = await this._httpClient.GetAsync(uri);
-                        if (prev_headers != null) {
-                            // The defaults are only rebuilt after a response arrives; when
-                            // GetAsync throws, the added headers stay on the client for later
-                            // calls.
-                            this._httpClient.DefaultRequestHeaders.Clear();
-                            foreach (var prev_header in prev_headers) {
-                                this._httpClient.DefaultRequestHeaders.Add(prev_header.Key, prev_header.Value);
-                            }
-                        }
+                        var response = await this._httpClient.SendAsync(request);
                         return new NetworkResponse(response);
 
                     case HTTPMethod.POST:
