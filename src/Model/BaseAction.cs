@@ -73,9 +73,7 @@ namespace JalvaRo.Model {
         /// </summary>
         [JsonIgnore]
         public IDictionary<string, object> GlobalContext {
-            // The cast in GetPayloadProperty throws if the stored value is an IDictionary that is
-            // not a Dictionary<string, object>.
-            get => GetPayloadProperty<Dictionary<string, object>>("globalContext");
+            get => GetPayloadProperty<IDictionary<string, object>>("globalContext");
             set => AddPayloadProperty("globalContext", value);
         }
 

@@ -95,6 +95,7 @@ namespace JalvaRo.Tests
             Assert.Equal(5, client.GetContextForKey("seats"));
             Assert.Null(client.GetContextForKey("plan"));
             Assert.Equal(new[] { "seats" }, client.GetContextKeys());
+            Assert.Equal("pro", new Track(null, "Sorted") { GlobalContext = new SortedDictionary<string, object> { { "plan", "pro" } } }.GlobalContext["plan"]);
         }
 
         [Fact]
