@@ -695,9 +695,7 @@ namespace JalvaRo
                     InternalLogger.LogError(InternalLogger.Flow.TRACKING, InternalLogger.ErrorType.INVALID_REQUIRED_PARAM, exception,
                         new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.custom, "eventName"));
                     InternalClient.RaiseFailure(null, exception);
-                    // Caught below and reported a second time through RaiseFailure, so handlers
-                    // see two failures for one call.
-                    throw exception;
+                    return;
                 }
 
                 var track = new Track(_config.VisitorId, eventName, properties);

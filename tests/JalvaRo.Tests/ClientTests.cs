@@ -75,7 +75,7 @@ namespace JalvaRo.Tests
             client.Track("Fits", new Dictionary<string, object> { { "a", 1 } });
             client.Flush();
             Assert.Equal(new[] { "Fits" }, _server.Messages("custom").Select(EventName));
-            Assert.Contains(failures, f => f.action == null && f.e.InnerException is InvalidOperationException);
+            Assert.Contains(failures, f => f.action == null && f.e is InvalidOperationException);
             Assert.Contains(failures, f => f.e is OverflowException && ((Track)f.action).EventName == "Big");
         }
 
@@ -252,7 +252,7 @@ namespace JalvaRo.Tests
             _server.TrackStatus = 400;
             client.Track("Saved");
             client.Flush();
-            Assert.True(TestServer.WaitFor(() => _server.Requests("/rte/v1/activity/error").Count >= 2 && _server.Requests("/rte/v1/error/log").Count > 0));
+            Assert.True(TestServer.WaitFor(() => _server.Requests("/rte/v1/activity/error").Count > 0 && _server.Requests("/rte/v1/error/log").Count > 0));
             var reports = _server.Requests("/rte/v1/activity/error").Select(r => JObject.Parse(r.Body));
             Assert.Contains(reports, r => (string)r["errorType"] == "INVALID_REQUIRED_PARAM" && (string)r["analyticsErrorData"]["parameter"] == "eventName");
             Assert.DoesNotContain(reports, r => (string)r["analyticsErrorData"]?["actionType"] == "identify");
