@@ -131,7 +131,7 @@ namespace JalvaRo.Engagements
         private Uri GetUri()
         {
             // The configured port overrides any port in the host string.
-            UriBuilder uri = new UriBuilder(_client.GetHost() + "/rte/v1/desktop/engagements/fetch")
+            UriBuilder uri = new UriBuilder(_client.GetHost() + APIConstants.API_Uri_Fetch_Engagements)
             {
                 Port = _client.Config.Port
             };
@@ -144,7 +144,7 @@ namespace JalvaRo.Engagements
             {
                 gcx = JsonConvert.SerializeObject(globalContext, new JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ"
+                    DateFormatString = APIConstants.DateTimeFormat
                 });
             }
 

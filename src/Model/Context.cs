@@ -112,7 +112,7 @@ namespace JalvaRo.Model
     {
         public DateTimeConverter()
         {
-            DateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffZ";
+            DateTimeFormat = APIConstants.DateTimeFormat;
         }
     }
 }
