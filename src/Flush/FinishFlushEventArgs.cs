@@ -9,9 +9,9 @@ namespace JalvaRo.Flush
     public class FinishFlushEventArgs : EventArgs
     {
         public int EventsCount { get; private set; }
-        public FinishFlushEventArgs(int i)
+        public FinishFlushEventArgs(int eventsCount)
         {
-            EventsCount = i;
+            EventsCount = eventsCount;
         }
     }
 }

@@ -37,9 +37,9 @@ namespace JalvaRo.Network {
         /// Any exception, including a timeout, is swallowed and turned into a response with no
         /// message, status 0 and the requested Uri.
         /// </summary>
-        public async Task<INetworkResponse> PerformRequest(HTTPMethod type, Uri uri, IDictionary<string, string> headers = null, byte[] content = null) {
+        public async Task<INetworkResponse> PerformRequest(HTTPMethod method, Uri uri, IDictionary<string, string> headers = null, byte[] content = null) {
             try {
-                switch (type) {
+                switch (method) {
                     case HTTPMethod.GET:
                         // Per-call headers go on this request alone, so the client's defaults
                         // stay as they are for every other call.
