@@ -18,8 +18,7 @@ namespace JalvaRo.Flush
 
         public Batch Create(List<BaseAction> actions)
         {
-            Batch batch = new Batch(actions: actions, writeKey: _writeKey);
-            return batch;
+            return new Batch(actions: actions, writeKey: _writeKey);
         }
     }
 }
