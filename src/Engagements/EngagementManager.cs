@@ -142,10 +142,7 @@ namespace JalvaRo.Engagements
             // millisecond format.
             if (globalContext.Any())
             {
-                gcx = JsonConvert.SerializeObject(globalContext, new JsonSerializerSettings
-                {
-                    DateFormatString = APIConstants.DateTimeFormat
-                });
+                gcx = JsonConvert.SerializeObject(globalContext, APIConstants.JsonSettings);
             }
 
             // ai, s, p, pl, pv and sdk are always present, even when empty. The rest are added
